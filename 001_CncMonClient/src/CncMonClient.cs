@@ -195,7 +195,7 @@ namespace CncMonClient
                 // order as text.
                 sFileNumber = "S" + iFileNumber.ToString("D8");
                 filenamn = sFileNumber + "#" + instnr.ToString() + "#" + maskinnr.ToString() + "#" + signal + "#" + handelse + "#" + Datum + "-" + Tid + "#" + avbsflag + "#" + sProgram + "#" + sText;
-                filenamn = GSTFolder + @"\" + filenamn;
+                filenamn = Path.Combine(GSTFolder, filenamn);
                 using (System.IO.File.Create(filenamn))
                 {
 
@@ -605,12 +605,30 @@ namespace CncMonClient
             machine.vtygupdate = DateTime.FromOADate(0);
         }
 
+        /// <summary>
+        /// Ends, as a lost connection, every connected machine whose collector has not polled
+        /// for two minutes. DirectTurnOff writes through AddEvent, which sets Machines again, so a
+        /// copy of the keys is walked.
+        /// </summary>
         internal void ProcessStates(long installation)
         {
+            foreach (int maskinnr in new List<int>(Machines.Keys))
+            {
+                if (Machines[maskinnr].kt && DateTime.Now > Machines[maskinnr].lastkt.AddMinutes(2))
+                    DirectTurnOff(installation, new global::VELRENIA.ConnectionNotifyEventArgs(maskinnr));
+            }
         }
 
-        internal void Close()
+        /// <summary>
+        /// Ends every connected machine, so no machine's state is left open when the client stops.
+        /// </summary>
+        internal void Close(long installation)
         {
+            foreach (int maskinnr in new List<int>(Machines.Keys))
+            {
+                if (Machines[maskinnr].kt)
+                    DirectTurnOff(installation, new global::VELRENIA.ConnectionNotifyEventArgs(maskinnr));
+            }
         }
     }
     /// <summary>

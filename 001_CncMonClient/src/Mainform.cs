@@ -330,7 +330,7 @@ namespace CncMonClient
                 {
                     // The file is removed only after the server accepts it. If the delete fails,
                     // the batch stops and the file is sent again on the next scan.
-                    System.IO.File.Delete(dirs + "\\" + file);
+                    System.IO.File.Delete(System.IO.Path.Combine(dirs, file));
                 }
                 catch (Exception)
                 {
@@ -374,7 +374,7 @@ namespace CncMonClient
                 pbIcon.Image = Properties.Resources.cloud_sync;
                 pbIcon.Refresh();
                 List<string> actions = new List<string>();
-                actions.AddRange(System.IO.Directory.GetFiles(@"C:\gst2\", "*.*", System.IO.SearchOption.TopDirectoryOnly));
+                actions.AddRange(System.IO.Directory.GetFiles(Collector.GSTFolder, "*.*", System.IO.SearchOption.TopDirectoryOnly));
                 // Files are sent in sequence order, and the loop stops at the first failure. A
                 // later file is never sent ahead of an earlier one that failed.
                 actions.Sort(new NumCompare());
@@ -525,6 +525,7 @@ namespace CncMonClient
             // New collector instances carry no subscriptions, so the handlers are attached again.
             haases = new global::VELRENIA.Haas();
             haases.OnHandelseEvent += Haases_OnHandelseEvent;
+            haases.OnDataEvent += Haases_OnDataEvent;
             haases.OnConnectionFailedEvent += Haases_OnConnectionFailedEvent;
             haases.OnConnectingEvent += Haases_OnConnectingEvent;
             focases = new Focas();
@@ -573,7 +574,20 @@ namespace CncMonClient
 
         private void button1_Click(object sender, EventArgs e)
         {
-            System.Diagnostics.Process.Start($"https://mon.northwind.example/register.php?registration_key={Installation}");
+            OpenInBrowser($"https://mon.northwind.example/register.php?registration_key={Installation}");
+        }
+
+        private static void OpenInBrowser(string url)
+        {
+            // Mono finds xdg-open for a URL but does not start it, so there it is started directly.
+            try
+            {
+                System.Diagnostics.Process.Start(url);
+            }
+            catch (Win32Exception)
+            {
+                System.Diagnostics.Process.Start("xdg-open", url);
+            }
         }
 
         private void tmrReload_Tick(object sender, EventArgs e)
@@ -596,6 +610,7 @@ namespace CncMonClient
             // New collector instances carry no subscriptions, so the handlers are attached again.
             haases = new global::VELRENIA.Haas();
             haases.OnHandelseEvent += Haases_OnHandelseEvent;
+            haases.OnDataEvent += Haases_OnDataEvent;
             haases.OnConnectionFailedEvent += Haases_OnConnectionFailedEvent;
             haases.OnConnectingEvent += Haases_OnConnectingEvent;
             focases = new Focas();
@@ -624,7 +639,7 @@ namespace CncMonClient
             focases.Stop();
 
             Collector.SystemEvent(Installation, "E");
-            Collector.Close();
+            Collector.Close(Installation);
         }
 
         private void pbIcon_DoubleClick(object sender, EventArgs e)
@@ -658,7 +673,7 @@ namespace CncMonClient
 
         private void button3_Click(object sender, EventArgs e)
         {
-            System.Diagnostics.Process.Start($"https://mon.partner-data.example/?installation={Installation}");
+            OpenInBrowser($"https://mon.partner-data.example/?installation={Installation}");
         }
 
         private class NumCompare : IComparer<string>

@@ -1,4 +1,4 @@
-using CncMon;
+using static VELRENIA.CncMon;
 using FanucMon;
 using System;
 using System.Collections.Generic;
@@ -246,7 +246,7 @@ namespace VELRENIA
                         // The WAIT override is applied after ProcessState and after the store into
                         // States, so it changes only what HandleState reports and what is kept in
                         // last_saved_state.
-                        if (state.Mode == ModeEnum.EDIT)
+                        if (state.Mode == ModeEnum.Edit)
                         {
                             // Any block change, or the first EDIT poll (WaitStartTicks 0),
                             // restarts the wait timer.
@@ -262,7 +262,7 @@ namespace VELRENIA
                                 // wraps after about 24.9 days, which can shift this comparison.
                                 if (WaitStartTicks + (item.WaitTimeout * 1000) < Environment.TickCount)
                                 {
-                                    state.Mode = ModeEnum.WAIT;
+                                    state.Mode = ModeEnum.Waiting;
                                 }
                             }
                         }
@@ -466,32 +466,32 @@ namespace VELRENIA
                             break;
                         case 1:
                         case 10:
-                            state.Mode = ModeEnum.EDIT;
+                            state.Mode = ModeEnum.Edit;
                             break;
                         case 3:
-                            state.Mode = ModeEnum.HANDLE;
+                            state.Mode = ModeEnum.Handle;
                             break;
                         case 4:
                         case 5:
-                            state.Mode = ModeEnum.MANUAL;
+                            state.Mode = ModeEnum.Manual;
                             break;
                     }
                     switch (statinfo.run)
                     {
                         case 0:
-                            state.Exec = ExecutionEnum.INTERRUPTED;
+                            state.Exec = ExecutionEnum.Interrupted;
                             break;
                         case 1:
-                            state.Exec = ExecutionEnum.READY;
+                            state.Exec = ExecutionEnum.Ready;
                             break;
                         case 4:
-                            state.Exec = ExecutionEnum.INTERRUPTED;
+                            state.Exec = ExecutionEnum.Interrupted;
                             break;
                         case 3:
-                            state.Exec = ExecutionEnum.STOP;
+                            state.Exec = ExecutionEnum.Stopped;
                             break;
                         case 2:
-                            state.Exec = ExecutionEnum.ACTIVE;
+                            state.Exec = ExecutionEnum.Active;
                             break;
                     }
                     if (statinfo.alarm > 0)
@@ -512,10 +512,10 @@ namespace VELRENIA
                             break;
                         case 1:
                         case 10:
-                            state.Mode = ModeEnum.EDIT;
+                            state.Mode = ModeEnum.Edit;
                             break;
                         case 3:
-                            state.Mode = ModeEnum.HANDLE;
+                            state.Mode = ModeEnum.Handle;
                             break;
                         case 4:
                         case 5:
@@ -523,22 +523,22 @@ namespace VELRENIA
                         case 7:
                         case 8:
                         case 9:
-                            state.Mode = ModeEnum.MANUAL;
+                            state.Mode = ModeEnum.Manual;
                             break;
                     }
                     switch (statinfo.run)
                     {
                         case 0:
-                            state.Exec = ExecutionEnum.READY;
+                            state.Exec = ExecutionEnum.Ready;
                             break;
                         case 1:
-                            state.Exec = ExecutionEnum.INTERRUPTED;
+                            state.Exec = ExecutionEnum.Interrupted;
                             break;
                         case 2:
-                            state.Exec = ExecutionEnum.STOP;
+                            state.Exec = ExecutionEnum.Stopped;
                             break;
                         case 3:
-                            state.Exec = ExecutionEnum.ACTIVE;
+                            state.Exec = ExecutionEnum.Active;
                             break;
                     }
                     if (statinfo.alarm > 0)
@@ -561,14 +561,14 @@ namespace VELRENIA
                             break;
                         case 2:
                         case 3:
-                            state.Mode = ModeEnum.EDIT;
+                            state.Mode = ModeEnum.Edit;
                             break;
                         case 4:
-                            state.Mode = ModeEnum.HANDLE;
+                            state.Mode = ModeEnum.Handle;
                             break;
                         case 5:
                         case 6:
-                            state.Mode = ModeEnum.MANUAL;
+                            state.Mode = ModeEnum.Manual;
                             break;
                     }
                     // Run 0 is excluded by this guard, so the case 0 below never runs, and Exec
@@ -578,13 +578,13 @@ namespace VELRENIA
                         switch (statinfo.run)
                         {
                             case 0:
-                                state.Exec = ExecutionEnum.INTERRUPTED;
+                                state.Exec = ExecutionEnum.Interrupted;
                                 break;
                             case 1:
-                                state.Exec = ExecutionEnum.STOP;
+                                state.Exec = ExecutionEnum.Stopped;
                                 break;
                             case 2:
-                                state.Exec = ExecutionEnum.ACTIVE;
+                                state.Exec = ExecutionEnum.Active;
                                 break;
                         }
                     }
@@ -615,9 +615,9 @@ namespace VELRENIA
                     // ExecMode precedence: an active alarm always wins (see below). Otherwise the
                     // run state decides in EDIT/AUTO mode, MANUAL maps to MANU, and any other mode
                     // counts as AVBS.
-                    if (state.Mode == ModeEnum.EDIT || state.Mode == ModeEnum.AUTO)
+                    if (state.Mode == ModeEnum.Edit || state.Mode == ModeEnum.Automatic)
                     {
-                        if (state.Exec == ExecutionEnum.START || state.Exec == ExecutionEnum.ACTIVE)
+                        if (state.Exec == ExecutionEnum.Start || state.Exec == ExecutionEnum.Active)
                         {
                             state.ExecMode = Modes.PROD;
                             // The override values are not read in get_stat, so this comparison
@@ -631,7 +631,7 @@ namespace VELRENIA
                                 state.ExecMode = Modes.LPRD;
                             }
                         }
-                        else if (state.Exec == ExecutionEnum.FEED_HOLD)
+                        else if (state.Exec == ExecutionEnum.FeedHold)
                         {
                             state.ExecMode = Modes.PROD;
                             if (state.FeedrateOverride < item.ProdFeedrateOverrideMin)
@@ -649,27 +649,27 @@ namespace VELRENIA
                                 state.ExecMode = item.FeedHoldSignal;
                             }
                         }
-                        else if (state.Exec == ExecutionEnum.INTERRUPTED)
+                        else if (state.Exec == ExecutionEnum.Interrupted)
                         {
                             state.ExecMode = Modes.ALRM;
                         }
-                        else if (state.Exec == ExecutionEnum.RESET)
+                        else if (state.Exec == ExecutionEnum.Reset)
                         {
                             state.ExecMode = Modes.ALRM;
                         }
-                        else if (state.Exec == ExecutionEnum.STOP)
+                        else if (state.Exec == ExecutionEnum.Stopped)
                         {
                             state.ExecMode = Modes.ALRM;
                         }
-                        else if (state.Exec == ExecutionEnum.READY)
+                        else if (state.Exec == ExecutionEnum.Ready)
                         {
                             state.ExecMode = Modes.AVBS;
                         }
-                        else if (state.Exec == ExecutionEnum.WAIT)
+                        else if (state.Exec == ExecutionEnum.Wait)
                         {
                             state.ExecMode = Modes.WAIT;
                         }
-                        else if (state.Exec == ExecutionEnum.OPTIONAL_STOP)
+                        else if (state.Exec == ExecutionEnum.OptionalStop)
                         {
                             state.ExecMode = Modes.AVBS;
                         }
@@ -678,7 +678,7 @@ namespace VELRENIA
                             state.ExecMode = Modes.AVBS;
                         }
                     }
-                    else if (state.Mode == ModeEnum.MANUAL)
+                    else if (state.Mode == ModeEnum.Manual)
                     {
                         state.ExecMode = Modes.MANU;
                     }
@@ -711,7 +711,7 @@ namespace VELRENIA
                 return States[iNr].Mode;
             }
             // A missing state reads as AUTO, not as unavailable, unlike EXEC.
-            return ModeEnum.AUTO;
+            return ModeEnum.Automatic;
         }
 
         public ExecutionEnum EXEC(int iNr)
@@ -720,7 +720,7 @@ namespace VELRENIA
             {
                 return States[iNr].Exec;
             }
-            return ExecutionEnum.UNAVAILABLE;
+            return ExecutionEnum.Unavailable;
         }
 
         public Boolean ALRM(int iNr)

@@ -67,7 +67,10 @@ namespace VELRENIA
 			Interrupted,
 			Active,
 			OptionalStop,
-			ProgramCompleted
+			ProgramCompleted,
+			Reset,
+			Wait,
+			Unavailable
 		}
 		public enum ModeEnum
 		{
@@ -79,7 +82,8 @@ namespace VELRENIA
 			Manual,
 			MDI,
 			Edit,
-			Waiting
+			Waiting,
+			Handle
 		}
 
 		public class MTVar
