@@ -38,7 +38,6 @@ namespace VELRENIA
         private void RestartBackgroundWorker(Item item)
         {
             AbortableBackgroundWorker bw = new AbortableBackgroundWorker();
-            bw.WorkerSupportsCancellation = true;
             bw.DoWork += new DoWorkEventHandler(bw_DoWork);
             // The item is kept here, because e.Result cannot be read from a cancelled worker.
             bw.RunWorkerCompleted += (sender, e) => bw_RunWorkerCompleted(bw, item, e);
@@ -79,7 +78,6 @@ namespace VELRENIA
         private void bw_DoWork(object sender, DoWorkEventArgs e)
         {
             Item item = (Item)e.Argument;
-            e.Result = item;
             using (TcpClient client = new TcpClient())
             {
                 try
@@ -97,7 +95,7 @@ namespace VELRENIA
                 item.ConnectFailed = false;
                 try
                 {
-                    Poll(item, client.GetStream(), (BackgroundWorker)sender);
+                    Poll(item, client.GetStream());
                 }
                 catch (IOException)
                 {
@@ -109,12 +107,12 @@ namespace VELRENIA
         /// Asks for the mode (?Q104) and the program status (?Q500) about once a second, until
         /// the control stops answering.
         /// </summary>
-        private void Poll(Item item, NetworkStream stream, BackgroundWorker bw)
+        private void Poll(Item item, NetworkStream stream)
         {
             stream.ReadTimeout = 5000;
             string program = null;
             int lastParts = -1;
-            while (!item.Aborted && !bw.CancellationPending)
+            while (!item.Aborted)
             {
                 string[] mode = Query(stream, "?Q104");
                 string[] status = Query(stream, "?Q500");
