@@ -240,7 +240,8 @@ namespace CncMonClient
 
         /// <summary>
         /// The machine must already be in Machines, because the indexer throws for an unknown
-        /// number. KTKT and MASK end events are written before the flags are cleared.
+        /// number. KTKT and MASK end events are always written; every other state still held ends
+        /// with E before its flag is cleared.
         /// </summary>
         internal void DirectTurnOff(long Installation, global::VELRENIA.ConnectionNotifyEventArgs e)
         {
@@ -249,13 +250,6 @@ namespace CncMonClient
 
             Machines[e.Maskinnr].bActive = true;
             Machines[e.Maskinnr].kt = false;
-            Machines[e.Maskinnr].avbs = false;
-            Machines[e.Maskinnr].Prod = false;
-            Machines[e.Maskinnr].Manu = false;
-            Machines[e.Maskinnr].Wait = false;
-            Machines[e.Maskinnr].Palt = false;
-            Machines[e.Maskinnr].Vtyg = false;
-            Machines[e.Maskinnr].Alrm = false;
             Machines[e.Maskinnr].Mask = false;
 
             if (Machines[e.Maskinnr].kt) AddEvent(Installation, e.Maskinnr, "KTKT", "E");
@@ -267,6 +261,24 @@ namespace CncMonClient
             if (Machines[e.Maskinnr].Vtyg) AddEvent(Installation, e.Maskinnr, "VTYG", "E");
             if (Machines[e.Maskinnr].Alrm) AddEvent(Installation, e.Maskinnr, "ALRM", "E");
             if (Machines[e.Maskinnr].Mask) AddEvent(Installation, e.Maskinnr, "MASK", "E");
+
+            Machines[e.Maskinnr].avbs = false;
+            Machines[e.Maskinnr].Prod = false;
+            Machines[e.Maskinnr].Manu = false;
+            Machines[e.Maskinnr].Wait = false;
+            Machines[e.Maskinnr].Palt = false;
+            Machines[e.Maskinnr].Vtyg = false;
+            Machines[e.Maskinnr].Alrm = false;
+            // The previous poll ended with the connection, so a state still held on the next poll
+            // starts again with S.
+            Machines[e.Maskinnr].PrevProd = false;
+            Machines[e.Maskinnr].PrevAlarm = false;
+            Machines[e.Maskinnr].PrevMask = false;
+            Machines[e.Maskinnr].PrevAvbs = false;
+            Machines[e.Maskinnr].PrevManu = false;
+            Machines[e.Maskinnr].PrevWait = false;
+            Machines[e.Maskinnr].PrevPalt = false;
+            Machines[e.Maskinnr].PrevVtyg = false;
         }
 
         /// <summary>
@@ -601,8 +613,8 @@ namespace CncMonClient
             machine.alrmupdate = DateTime.FromOADate(0);
             machine.manuupdate = DateTime.FromOADate(0);
             machine.waitupdate = DateTime.FromOADate(0);
-            machine.paltupdate = DateTime.FromOADate(0);
-            machine.vtygupdate = DateTime.FromOADate(0);
+            machine.paltlastupdate = DateTime.FromOADate(0);
+            machine.vtyglastupdate = DateTime.FromOADate(0);
         }
 
         /// <summary>

@@ -43,6 +43,7 @@ namespace CncMonClient
         }
 
         bool ProcessingGST = false;
+        bool bCloseAfterGST = false;
 
         System.ComponentModel.BackgroundWorker bwGST = new System.ComponentModel.BackgroundWorker();
         int TotalActions = 0;
@@ -67,9 +68,10 @@ namespace CncMonClient
             UseImmersiveDarkMode(this.Handle, true);
 
             // Settings are loaded here, before Load, because both downloads post
-            // appSettings.Installation.
+            // appSettings.Installation, and the start event already carries the stored number.
             settingsManager = new SettingsManager<AppSettings>("settings.json");
             appSettings = settingsManager.LoadSettings();
+            Installation = appSettings.Installation;
 
             // Haas
             haases = new global::VELRENIA.Haas();
@@ -410,6 +412,12 @@ namespace CncMonClient
                             pbProgress.Value = actions.Count - remaining;
                             pbProgress.Refresh();
                             Application.DoEvents();
+                            // A reload or close handled in DoEvents ends the batch here.
+                            if (!ProcessingGST)
+                            {
+                                if (bCloseAfterGST) Close();
+                                return;
+                            }
                         }
                     }
 
@@ -509,15 +517,16 @@ namespace CncMonClient
 
         private void btnReload_Click(object sender, EventArgs e)
         {
-            // Uploads are stopped, and the loop waits out any running batch before the collectors
-            // stop. No file is mid-upload while the machine list is rebuilt.
+            // Uploads are stopped. A running batch can only be below this handler on the stack,
+            // pumping messages between two files, so it is told to end there instead of being
+            // waited for. No file is mid-upload while the machine list is rebuilt.
             tmrGST.Enabled = false;
             foreach (ListViewItem item in lvMachines.Items)
             {
                 MachineIcon(((API.MachineSetting)item.Tag).Maskinnr, 2);
             }
 
-            while (ProcessingGST) Application.DoEvents();
+            ProcessingGST = false;
 
             haases.Stop();
             focases.Stop();
@@ -631,15 +640,24 @@ namespace CncMonClient
 
         private void Mainform_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Waits for a running batch so no upload is cut off. The "E" event is recorded before
-            // the collector is closed.
+            // A running batch can only be below this handler, pumping messages between two files.
+            // It is told to end there, as in btnReload_Click, and then closes the form itself,
+            // outside DoEvents, so no upload is cut off. The "E" event is recorded before the
+            // collector is closed.
             AddLog("Shutting down...", true);
-            while (ProcessingGST) Application.DoEvents();
+            if (ProcessingGST)
+            {
+                e.Cancel = true;
+                bCloseAfterGST = true;
+                ProcessingGST = false;
+                return;
+            }
             haases.Stop();
             focases.Stop();
 
             Collector.SystemEvent(Installation, "E");
             Collector.Close(Installation);
+            notifyIcon.Dispose();
         }
 
         private void pbIcon_DoubleClick(object sender, EventArgs e)

@@ -39,6 +39,7 @@ namespace CncMonClient
                 if (value > _minimum) // Ensure maximum is always greater than minimum
                 {
                     _maximum = value;
+                    if (_value > _maximum) _value = _maximum; // Keep the value within the new range
                     Invalidate(); // Redraw the control
                 }
             }
@@ -168,8 +169,9 @@ namespace CncMonClient
 
 
         /// <summary>
-        /// Fill width is proportional to the value within the range: a value of 25 in 0–100 on a
-        /// 200 px bar gives 50 px. The Maximum and Minimum setters keep the range from being zero.
+        /// Fill width is proportional to the value within the range, inside the border: a value of
+        /// 25 in 0–100 on a 202 px bar with a 1 px border gives 50 px. The Maximum and Minimum
+        /// setters keep the range from being zero.
         /// </summary>
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -188,15 +190,16 @@ namespace CncMonClient
                     );
             }
             // Calculate the width of the progress bar
-            int progressWidth = (int)((double)(_value - _minimum) / (_maximum - _minimum) * bounds.Width);
+            int progressWidth = (int)((double)(_value - _minimum) / (_maximum - _minimum) * (bounds.Width - _borderWidth * 2));
 
             // Draw the unfilled part of the bar
             e.Graphics.FillRectangle(System.Drawing.SystemBrushes.Control,
                 bounds.Left + _borderWidth, bounds.Top + _borderWidth, bounds.Width - _borderWidth * 2, bounds.Height - _borderWidth * 2);
 
             // Draw the filled part of the bar
-            e.Graphics.FillRectangle(new SolidBrush(_progressBarColor),
-                bounds.Left + _borderWidth, bounds.Top + _borderWidth, progressWidth, bounds.Height - _borderWidth * 2);
+            using (SolidBrush brush = new SolidBrush(_progressBarColor))
+                e.Graphics.FillRectangle(brush,
+                    bounds.Left + _borderWidth, bounds.Top + _borderWidth, progressWidth, bounds.Height - _borderWidth * 2);
         }
 
 

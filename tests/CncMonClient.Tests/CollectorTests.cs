@@ -54,16 +54,17 @@ namespace CncMonClient.Tests
             Reflect.Get<Dictionary<int, Machine>>(collector, "Machines")[7].lastkt = DateTime.Now.AddMinutes(-3);
 
             collector.ProcessStates(1);
-            Assert.Equal(new[] { "KTKT S", "MASK S", "AVBS S", "KTKT E", "MASK E" }, queue.Events(7));
+            Assert.Equal(new[] { "KTKT S", "MASK S", "AVBS S", "KTKT E", "MASK E", "AVBS E" }, queue.Events(7));
             Assert.Equal(new[] { "KTKT S", "MASK S", "AVBS S" }, queue.Events(8));
 
             collector.Close(1);
-            Assert.Equal(5, queue.Events(7).Count);
-            Assert.Equal(new[] { "KTKT S", "MASK S", "AVBS S", "KTKT E", "MASK E" }, queue.Events(8));
+            Assert.Equal(6, queue.Events(7).Count);
+            Assert.Equal(new[] { "KTKT S", "MASK S", "AVBS S", "KTKT E", "MASK E", "AVBS E" }, queue.Events(8));
 
-            // A machine that was turned off starts its contact again on its next poll.
+            // A machine that was turned off starts its contact and its held states again on its
+            // next poll.
             collector.HandleEvent(1, Poll(7));
-            Assert.Equal("KTKT S", queue.Events(7)[5]);
+            Assert.Equal(new[] { "KTKT S", "MASK S", "AVBS S" }, queue.Events(7).Skip(6));
         }
 
         [Fact]

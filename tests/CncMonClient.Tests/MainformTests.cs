@@ -43,7 +43,7 @@ namespace CncMonClient.Tests
             {
                 host.Form.Show();
 
-                Assert.Contains(host.Queue.Names, n => n.StartsWith("S00000000#0#0#SYSM#S#"));
+                Assert.Contains(host.Queue.Names, n => n.StartsWith("S00000000#555000111222#0#SYSM#S#"));
                 Assert.Equal("http://127.0.0.1:1", host.Get<API.SystemSettings>("APISettings").RemoteApUrl);
                 Assert.Equal("Startup done", host.Get<Label>("lblActions").Text);
                 Assert.True(host.Get<NotifyIcon>("notifyIcon").Visible);
@@ -197,7 +197,40 @@ namespace CncMonClient.Tests
 
                 host.Call("Mainform_FormClosing", null, null);
                 Assert.Equal("SYSM E", host.Queue.Events(0).Last());
-                Assert.Equal(new[] { "KTKT E", "MASK E" }, host.Queue.Events(1).Skip(host.Queue.Events(1).Count - 2));
+                Assert.Equal(new[] { "KTKT E", "MASK E", "PROD E" }, host.Queue.Events(1).Skip(host.Queue.Events(1).Count - 3));
+            }
+        }
+
+        /// <summary>
+        /// A reload or a close handled while a batch pumps messages between two files ends the batch
+        /// there; the files not yet sent stay queued.
+        /// </summary>
+        [Fact]
+        public void Reload_and_close_during_an_upload_batch_end_it_after_the_file_sent()
+        {
+            using (FakeApi api = new FakeApi((path, body) =>
+            {
+                if (!path.EndsWith("/data/submit")) return Settings(100000000001);
+                System.Threading.Thread.Sleep(150);
+                return Accepted();
+            }))
+            using (MainformHost host = new MainformHost(100000000001, api.Url))
+            {
+                Queue(host, 1, 2, 3, 4, 5, 6);
+                host.Form.BeginInvoke(new Action(() => host.Call("btnReload_Click", null, EventArgs.Empty)));
+                host.Call("tmrGST_Tick", null, EventArgs.Empty);
+
+                Assert.Single(api.SettingsRequests);
+                Assert.Equal(6 - api.Submitted.Count, host.Queue.Names.Count);
+                Assert.NotEmpty(host.Queue.Names);
+                Assert.True(host.Get<Timer>("tmrGST").Enabled);
+
+                host.Form.BeginInvoke(new Action(host.Form.Close));
+                host.Call("tmrGST_Tick", null, EventArgs.Empty);
+
+                Assert.Equal("SYSM E", host.Queue.Events(0).Last());
+                Assert.Contains(host.Queue.Events(1), e => e == "KTKT S");
+                Assert.True(host.Form.IsDisposed);
             }
         }
 
