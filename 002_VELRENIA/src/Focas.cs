@@ -33,6 +33,7 @@ namespace VELRENIA
             // The short sleep gives workers a chance to see Running == false and end their loop on
             // their own before they are aborted.
             System.Threading.Thread.Sleep(100);
+            lock (bws)
             foreach (AbortableBackgroundWorker bw in bws)
             {
                 try
@@ -51,6 +52,7 @@ namespace VELRENIA
         {
             Running = false;
             System.Threading.Thread.Sleep(100);
+            lock (bws)
             foreach (AbortableBackgroundWorker bw in bws)
             {
                 try
@@ -100,15 +102,18 @@ namespace VELRENIA
             bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bw_RunWorkerCompleted);
             bw.WorkerSupportsCancellation = true;
             bw.RunWorkerAsync(item);
-            bws.Add(bw);
+            lock (bws)
+                bws.Add(bw);
             focases.Add(maskinnr);
         }
 
         private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // The finished worker is removed so that Abort in Close, Cancel and Stop only reaches
-            // live workers.
-            bws.Remove((AbortableBackgroundWorker)sender);
+            // live workers. Completions and retry timers run on other threads than Stop, so the
+            // list is only touched under its lock.
+            lock (bws)
+                bws.Remove((AbortableBackgroundWorker)sender);
             // The restart chain runs only while Running is true and the worker was not cancelled;
             // Close, Cancel and Restart clear Running, so completions that follow them start
             // nothing new.
@@ -165,7 +170,8 @@ namespace VELRENIA
             bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bw_RunWorkerCompleted);
             bw.WorkerSupportsCancellation = true;
             bw.RunWorkerAsync(item);
-            bws.Add(bw);
+            lock (bws)
+                bws.Add(bw);
         }
 
         private void ConsoleWriteLine(string txt)
@@ -203,85 +209,91 @@ namespace VELRENIA
                 e.Result = item;
                 return;
             }
-            Focas1.ODBSYS sysinfo = new Focas1.ODBSYS();
-            ret = Focas1.cnc_sysinfo(metalhandle, sysinfo);
-            if (ret == Focas1.EW_OK)
+            try
             {
-                ConsoleWriteLine(String.Format("max axis: {0}", sysinfo.max_axis));
-                ConsoleWriteLine("cnc type: " + new string(sysinfo.cnc_type));
-                ConsoleWriteLine("mt type: " + new String(sysinfo.mt_type));
-                ConsoleWriteLine("series: " + new string(sysinfo.series));
-                ConsoleWriteLine("version: " + new string(sysinfo.version));
-                ConsoleWriteLine("axes: " + sysinfo.axes);
-                item.MachineType = (new string(sysinfo.cnc_type)).Trim();
-            }
-            // The loop is stopped by Running, by cancellation, or by a failed status read. Abort
-            // ends it from outside, and then cnc_freelibhndl below is not reached.
-            while (Running && !(sender as BackgroundWorker).CancellationPending)
-            {
-                state = get_stat(metalhandle, item);
-                // Polls about once per second; sleeping in 100 ms steps keeps the same total time
-                // as one 1000 ms sleep.
-                for (int i = 0; i < 10; i++)
-                    System.Threading.Thread.Sleep(100);
-                // A null state means cnc_statinfo failed; the loop ends, the handle is freed and
-                // the completion handler restarts the worker.
-                if (state == null)
+                Focas1.ODBSYS sysinfo = new Focas1.ODBSYS();
+                ret = Focas1.cnc_sysinfo(metalhandle, sysinfo);
+                if (ret == Focas1.EW_OK)
                 {
-                    if (last_saved_state != null)
-                        last_saved_state.Availability = false;
-                    break;
+                    ConsoleWriteLine(String.Format("max axis: {0}", sysinfo.max_axis));
+                    ConsoleWriteLine("cnc type: " + new string(sysinfo.cnc_type));
+                    ConsoleWriteLine("mt type: " + new String(sysinfo.mt_type));
+                    ConsoleWriteLine("series: " + new string(sysinfo.series));
+                    ConsoleWriteLine("version: " + new string(sysinfo.version));
+                    ConsoleWriteLine("axes: " + sysinfo.axes);
+                    item.MachineType = (new string(sysinfo.cnc_type)).Trim();
                 }
-                state.Availability = true;
-                ProcessState(state, item);
-                // States holds a clone, so later changes to state in this loop (the WAIT override,
-                // the next poll) are not visible to MODE, EXEC and ALRM until the next store.
-                States[item.MachineNumber] = state.Clone();
-                // No event is raised for the first successful poll, because there is no earlier
-                // state to compare with.
-                if (last_saved_state != null)
+                // The loop is stopped by Running, by cancellation, or by a failed status read. Abort
+                // ends it from outside; the handle is freed below in either case.
+                while (Running && !(sender as BackgroundWorker).CancellationPending)
                 {
-                    if (item.UseWait == true)
+                    state = get_stat(metalhandle, item);
+                    // Polls about once per second; sleeping in 100 ms steps keeps the same total time
+                    // as one 1000 ms sleep.
+                    for (int i = 0; i < 10; i++)
+                        System.Threading.Thread.Sleep(100);
+                    // A null state means cnc_statinfo failed; the loop ends, the handle is freed and
+                    // the completion handler restarts the worker.
+                    if (state == null)
                     {
-                        // The WAIT override is applied after ProcessState and after the store into
-                        // States, so it changes only what HandleState reports and what is kept in
-                        // last_saved_state.
-                        if (state.Mode == ModeEnum.Edit)
+                        if (last_saved_state != null)
+                            last_saved_state.Availability = false;
+                        break;
+                    }
+                    state.Availability = true;
+                    ProcessState(state, item);
+                    // States holds a clone, so later changes to state in this loop (the WAIT override,
+                    // the next poll) are not visible to MODE, EXEC and ALRM until the next store.
+                    States[item.MachineNumber] = state.Clone();
+                    // No event is raised for the first successful poll, because there is no earlier
+                    // state to compare with.
+                    if (last_saved_state != null)
+                    {
+                        if (item.UseWait == true)
                         {
-                            // Any block change, or the first EDIT poll (WaitStartTicks 0),
-                            // restarts the wait timer.
-                            if (last_saved_state.BlockNo != state.BlockNo || WaitStartTicks == 0)
+                            // The WAIT override is applied after ProcessState and after the store into
+                            // States, so it changes only what HandleState reports and what is kept in
+                            // last_saved_state.
+                            if (state.Mode == ModeEnum.Edit)
                             {
-                                WaitStartTicks = Environment.TickCount;
+                                // Any block change, or the first EDIT poll (WaitStartTicks 0),
+                                // restarts the wait timer.
+                                if (last_saved_state.BlockNo != state.BlockNo || WaitStartTicks == 0)
+                                {
+                                    WaitStartTicks = Environment.TickCount;
+                                }
+                                else
+                                {
+                                    // Environment.TickCount is in milliseconds and WaitTimeout in
+                                    // seconds; with WaitTimeout 10, EDIT mode with an unchanged block
+                                    // number for more than 10000 ms is reported as WAIT. TickCount
+                                    // wraps after about 24.9 days, which can shift this comparison.
+                                    if (WaitStartTicks + (item.WaitTimeout * 1000) < Environment.TickCount)
+                                    {
+                                        state.Mode = ModeEnum.Waiting;
+                                    }
+                                }
                             }
                             else
                             {
-                                // Environment.TickCount is in milliseconds and WaitTimeout in
-                                // seconds; with WaitTimeout 10, EDIT mode with an unchanged block
-                                // number for more than 10000 ms is reported as WAIT. TickCount
-                                // wraps after about 24.9 days, which can shift this comparison.
-                                if (WaitStartTicks + (item.WaitTimeout * 1000) < Environment.TickCount)
-                                {
-                                    state.Mode = ModeEnum.Waiting;
-                                }
+                                WaitStartTicks = 0;
                             }
                         }
-                        else
-                        {
-                            WaitStartTicks = 0;
-                        }
+                        HandleState(item, state, last_saved_state);
                     }
-                    HandleState(item, state, last_saved_state);
+                    if (state == null)
+                        last_saved_state = null;
+                    else
+                        last_saved_state = state.Clone();
                 }
-                if (state == null)
-                    last_saved_state = null;
-                else
-                    last_saved_state = state.Clone();
+                if ((sender as BackgroundWorker).CancellationPending == true)
+                    e.Cancel = true;
+                ConsoleWriteLine(String.Format("Connection Closed: {0}", e.Cancel));
             }
-            if ((sender as BackgroundWorker).CancellationPending == true)
-                e.Cancel = true;
-            ConsoleWriteLine(String.Format("Connection Closed: {0}", e.Cancel));
-            Focas1.cnc_freelibhndl(metalhandle);
+            finally
+            {
+                Focas1.cnc_freelibhndl(metalhandle);
+            }
         }
 
         //  TurnedOff
@@ -437,8 +449,9 @@ namespace VELRENIA
                 }
 
                 // Only for these types is the program name read; it replaces the number from
-                // cnc_rdactpt. Every other type gets an empty Program, which is not null, so
-                // HandleState does not fall back to the older program.
+                // cnc_rdactpt. Every other type keeps that number, or gets an empty Program when it
+                // was not read, which is not null, so HandleState does not fall back to the older
+                // program.
                 if ((item.MachineType == "0") || (item.MachineType == "30") || (item.MachineType == "31") || (item.MachineType == "32"))
                 {
                     Focas1.ODBEXEPRG ODBEXEPRG = new Focas1.ODBEXEPRG();
@@ -451,7 +464,7 @@ namespace VELRENIA
                 }
                 else
                 {
-                    state.Program = "";
+                    state.Program = state.Program ?? "";
                 }
 
                 // The aut and run codes mean different things in each CNC series, so each type has
@@ -478,19 +491,19 @@ namespace VELRENIA
                     }
                     switch (statinfo.run)
                     {
-                        case 0:
+                        case 1:
                             state.Exec = ExecutionEnum.Interrupted;
                             break;
-                        case 1:
+                        case 0:
                             state.Exec = ExecutionEnum.Ready;
                             break;
                         case 4:
                             state.Exec = ExecutionEnum.Interrupted;
                             break;
-                        case 3:
+                        case 2:
                             state.Exec = ExecutionEnum.Stopped;
                             break;
-                        case 2:
+                        case 3:
                             state.Exec = ExecutionEnum.Active;
                             break;
                     }
@@ -749,6 +762,7 @@ namespace VELRENIA
                 item.Aborted = true;
             }
             try {
+                lock (this.bws)
                 foreach (var bw in this.bws) {
                     bw.Abort();
                 }

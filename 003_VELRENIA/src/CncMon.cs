@@ -182,6 +182,9 @@ namespace VELRENIA
 
                 ret.Exec = this.Exec;
                 ret.Mode = this.Mode;
+                ret.Alarm = this.Alarm;
+                ret.AlarmText = this.AlarmText;
+                ret.Kontakt = this.Kontakt;
                 ret.ExecMode = this.ExecMode;
                 ret.Partcount = this.Partcount;
                 ret.Program = this.Program;
@@ -290,16 +293,23 @@ namespace VELRENIA
 					e.Cancel = true;  //We must set Cancel property to true!
 					Thread.ResetAbort(); //Prevents ThreadAbortException propagation
 				}
+				finally
+				{
+					// The thread goes back to the pool, so a later Abort must not reach it.
+					workerThread = null;
+				}
 			}
 
 			public void Abort()
 			{
-				// The flag is set even when no work is running; then only the flag changes and no
-				// thread is aborted.
+				// The flag is set even when no work is running or it has ended; then only the flag
+				// changes and no thread is aborted.
 				Aborted = true;
-				if (workerThread != null)
+				// Read once, because the worker clears the field when its work ends.
+				Thread thread = workerThread;
+				if (thread != null)
 				{
-					workerThread.Abort();
+					thread.Abort();
 					// Cleared so a repeated Abort does not abort the thread again.
 					workerThread = null;
 				}

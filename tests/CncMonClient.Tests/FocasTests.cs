@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using FanucMon;
 using VELRENIA;
 using Xunit;
@@ -35,6 +36,7 @@ namespace CncMonClient.Tests
 
                 File.WriteAllText(file, "cnc_type=31\naut=1\nrun=3\nalarm=1\nalarm_msg=1000 EMERGENCY STOP\nparts=5\n");
                 Assert.True(seen(e => e.IsAlarm && !e.IsProd && e.Text == "1000 EMERGENCY STOP"));
+                Assert.True(focas.ALRM(3));
 
                 File.WriteAllText(file, "cnc_type=31\naut=1\nrun=3\nalarm=0\nparts=6\n");
                 Assert.True(seen(e => e.IsCounter && e.IsProd));
@@ -44,6 +46,41 @@ namespace CncMonClient.Tests
                 focas.Stop();
                 File.Delete(file);
             }
+        }
+
+        /// <summary>
+        /// Stop reaches every machine's worker while the completions of those already aborted
+        /// remove them from the list, and each worker frees its library handle, and so the
+        /// control's connection.
+        /// </summary>
+        [Fact]
+        public void Stop_ends_the_polling_of_every_machine_and_frees_their_handles()
+        {
+            int[] ports = Enumerable.Range(20021, 10).ToArray();
+            foreach (int port in ports)
+                File.WriteAllText(StateFile(port), "cnc_type=31\naut=1\nrun=3\n");
+            int events = 0;
+            Focas focas = new Focas();
+            focas.OnHandelseEvent += (sender, e) => Interlocked.Increment(ref events);
+            for (int i = 0; i < ports.Length; i++)
+                focas.StartCollect(i + 1, "127.0.0.1", ports[i]);
+            try
+            {
+                Assert.True(Reflect.WaitFor(() => events >= 2 * ports.Length, 15000));
+                focas.Stop();
+                Thread.Sleep(2500);
+                int stopped = events;
+                Thread.Sleep(2500);
+                Assert.Equal(stopped, events);
+            }
+            finally
+            {
+                foreach (int port in ports)
+                    File.Delete(StateFile(port));
+            }
+            Dictionary<ushort, string> handles = (Dictionary<ushort, string>)typeof(Focas1).GetField("files", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            lock (handles)
+                Assert.DoesNotContain(handles.Values, file => ports.Any(port => file.EndsWith("-" + port + ".txt")));
         }
 
         [Fact]
@@ -63,6 +100,40 @@ namespace CncMonClient.Tests
             }
         }
 
+        [Fact]
+        public void Aborting_a_worker_whose_work_has_ended_leaves_the_next_work_on_its_pool_thread_alone()
+        {
+            Thread ran = null;
+            AbortableBackgroundWorker worker = new AbortableBackgroundWorker();
+            worker.DoWork += (sender, e) => ran = Thread.CurrentThread;
+            worker.RunWorkerAsync();
+            Assert.True(Reflect.WaitFor(() => ran != null && !worker.IsBusy, 3000));
+
+            // Work items are queued until one runs on the worker's former thread; that one waits.
+            ManualResetEvent release = new ManualResetEvent(false);
+            bool reused = false, aborted = false;
+            for (int i = 0; i < 200 && !reused; i++)
+            {
+                ManualResetEvent started = new ManualResetEvent(false);
+                ThreadPool.QueueUserWorkItem(state =>
+                {
+                    try
+                    {
+                        reused = Thread.CurrentThread == ran;
+                        started.Set();
+                        if (reused) release.WaitOne();
+                    }
+                    catch (ThreadAbortException) { aborted = true; Thread.ResetAbort(); }
+                });
+                started.WaitOne();
+            }
+            worker.Abort();
+            Thread.Sleep(200);
+            release.Set();
+            Assert.True(reused);
+            Assert.False(aborted);
+        }
+
         /// <summary>
         /// Each series has its own aut and run codes; ProcessState turns them into the mode.
         /// </summary>
@@ -71,7 +142,8 @@ namespace CncMonClient.Tests
         [InlineData("31", 1, 0, 0, "AVBS")]
         [InlineData("31", 1, 2, 0, "ALRM")]
         [InlineData("31", 1, 1, 0, "ALRM")]
-        [InlineData("16", 1, 2, 0, "PROD")]
+        [InlineData("16", 1, 3, 0, "PROD")]
+        [InlineData("16", 1, 0, 0, "AVBS")]
         [InlineData("15", 2, 2, 0, "PROD")]
         [InlineData("31", 4, 0, 0, "MANU")]
         [InlineData("31", 0, 3, 0, "AVBS")]
