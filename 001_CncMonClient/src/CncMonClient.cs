@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using System.Net.Http;
+using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Converters;
 
 namespace CncMonClient
@@ -130,7 +131,8 @@ namespace CncMonClient
     /// <summary>
     /// Writes each event as an empty file whose name carries the data, and keeps per-machine state
     /// so each status produces start (S), update (U) and end (E) events instead of one file per
-    /// poll.
+    /// poll. The collectors' worker threads and the UI thread call it at the same time, so the
+    /// methods that touch the machines, the file number and bIsAvbs run one at a time.
     /// </summary>
     class VELRENIA
     {
@@ -147,6 +149,7 @@ namespace CncMonClient
         /// counter is not advanced. Any exception, such as an invalid file name character in the
         /// program or text, is swallowed, so that event is lost without notice.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         internal void AddEvent(long instnr, int maskinnr, string signal, string handelse, string sProgram = "", string sText = "")
         {
             if (!System.IO.Directory.Exists(GSTFolder))
@@ -164,14 +167,24 @@ namespace CncMonClient
                 // The sequence number resets to 0 only when at least a minute has passed since the
                 // last check and the folder is empty, meaning the collector has consumed
                 // everything. On the first call dLastDirCheck is still DateTime.MinValue, so the
-                // check runs at once. Otherwise the number just increases, keeping names unique
-                // and ordered within the folder.
+                // check runs at once. Otherwise the number goes on above the highest one still in
+                // the folder, which on the first call can be an earlier run's, keeping names
+                // unique and ordered within the folder.
                 if (dLastDirCheck.AddMinutes(1) < DateTime.Now)
                 {
                     if (System.IO.Directory.GetFiles(GSTFolder).Length == 0)
                         iFileNumber = 0;
                     else
+                    {
+                        foreach (string queued in System.IO.Directory.GetFiles(GSTFolder))
+                        {
+                            int number;
+                            string name = Path.GetFileName(queued);
+                            if (name.Length > 9 && int.TryParse(name.Substring(1, 8), out number) && number > iFileNumber)
+                                iFileNumber = number;
+                        }
                         iFileNumber++;
+                    }
                     dLastDirCheck = DateTime.Now;
                 }
                 else
@@ -243,6 +256,7 @@ namespace CncMonClient
         /// number. KTKT and MASK end events are always written; every other state still held ends
         /// with E before its flag is cleared.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         internal void DirectTurnOff(long Installation, global::VELRENIA.ConnectionNotifyEventArgs e)
         {
             AddEvent(Installation, e.Maskinnr, "KTKT", "E");
@@ -287,6 +301,7 @@ namespace CncMonClient
         /// falling edge writes E. The Prev flags are updated only at the end, so every edge check
         /// here compares against the previous poll.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         internal void HandleEvent(long Installation, global::VELRENIA.HandelseEventArgs e)
         {
             if (!Machines.ContainsKey(e.Maskinnr))
@@ -622,6 +637,7 @@ namespace CncMonClient
         /// for two minutes. DirectTurnOff writes through AddEvent, which sets Machines again, so a
         /// copy of the keys is walked.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         internal void ProcessStates(long installation)
         {
             foreach (int maskinnr in new List<int>(Machines.Keys))
@@ -634,6 +650,7 @@ namespace CncMonClient
         /// <summary>
         /// Ends every connected machine, so no machine's state is left open when the client stops.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         internal void Close(long installation)
         {
             foreach (int maskinnr in new List<int>(Machines.Keys))

@@ -46,6 +46,28 @@ namespace CncMonClient.Tests
             Assert.Equal("O100", actions.Single(a => a.Handelse == "ANTL").Program);
         }
 
+        /// <summary>
+        /// Each collector polls on its own thread, so two machines reach HandleEvent at the same
+        /// time.
+        /// </summary>
+        [Fact]
+        public void Machines_polled_at_the_same_time_keep_their_own_states_and_file_numbers()
+        {
+            Exception error = null;
+            System.Threading.Thread[] pollers = new[] { Poll(1, prod: true), Poll(2) }.Select(poll => new System.Threading.Thread(() =>
+            {
+                try { for (int i = 0; i < 3000; i++) collector.HandleEvent(1, poll); }
+                catch (Exception e) { error = e; }
+            })).ToArray();
+            foreach (System.Threading.Thread poller in pollers) poller.Start();
+            foreach (System.Threading.Thread poller in pollers) poller.Join();
+
+            Assert.Null(error);
+            Assert.Equal(new[] { "KTKT S", "MASK S", "PROD S", "MASK U", "PROD U" }, queue.Events(1));
+            Assert.Equal(new[] { "KTKT S", "MASK S", "AVBS S", "MASK U", "AVBS U" }, queue.Events(2));
+            Assert.Equal(10, queue.Names.Select(n => n.Substring(0, 9)).Distinct().Count());
+        }
+
         [Fact]
         public void Stale_machines_end_on_the_heartbeat_and_connected_ones_on_close()
         {
@@ -88,6 +110,16 @@ namespace CncMonClient.Tests
             collector.SystemEvent(1, "S");
             Assert.Single(queue.Names);
             Assert.False(Directory.Exists(collector.GSTFolder));
+
+            // After a restart the numbers go on above the files still queued, so the last run's
+            // end events are sent before the new start.
+            collector.GSTFolder = queue.Folder;
+            collector.SystemEvent(1, "E");
+            collector.SystemEvent(1, "E");
+            VELRENIA restarted = new VELRENIA();
+            restarted.GSTFolder = queue.Folder;
+            restarted.SystemEvent(1, "S");
+            Assert.StartsWith("S00000003#1#0#SYSM#S#", queue.Names.Last());
         }
     }
 }
