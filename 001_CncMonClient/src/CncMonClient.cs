@@ -172,11 +172,12 @@ namespace CncMonClient
                 // unique and ordered within the folder.
                 if (dLastDirCheck.AddMinutes(1) < DateTime.Now)
                 {
-                    if (System.IO.Directory.GetFiles(GSTFolder).Length == 0)
+                    string[] queuedFiles = System.IO.Directory.GetFiles(GSTFolder);
+                    if (queuedFiles.Length == 0)
                         iFileNumber = 0;
                     else
                     {
-                        foreach (string queued in System.IO.Directory.GetFiles(GSTFolder))
+                        foreach (string queued in queuedFiles)
                         {
                             int number;
                             string name = Path.GetFileName(queued);
