@@ -1,5 +1,5 @@
 // Stand-in for the FOCAS library (Focas1) that talks to a Fanuc control: a device library that no
-// registry serves. It holds only the members that 002_VELRENIA/src/Focas.cs calls. The control's
+// registry serves. It holds only the members that src/VELRENIA/Focas.cs calls. The control's
 // state is a text file of key=value lines named after the address, e.g. focas-127.0.0.1-8193.txt
 // in the working folder (keys: cnc_type, aut, run, alarm, prog, blk, parts, alarm_msg with
 // messages split by '|', exe_name). No file means the connection is refused, and every call reads

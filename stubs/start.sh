@@ -5,11 +5,11 @@
 # folder, so the FOCAS stand-in finds its state file here. The stand-ins stop when the client exits.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
-dotnet build "$here/../001_CncMonClient/src" -nologo -v q
+dotnet build "$here/../src/CncMonClient" -nologo -v q
 cd "$here"
 mkdir -p 'C:\gst2'
 python3 monserver.py 8765 machines.json & server=$!
 python3 haas.py 5051 haas-state.txt & haas=$!
 trap 'kill $server $haas 2>/dev/null' EXIT
 sleep 1
-http_proxy=http://127.0.0.1:8765 mono "$here/../001_CncMonClient/src/bin/Debug/net48/CncMonClient.exe" "$@"
+http_proxy=http://127.0.0.1:8765 mono "$here/../src/CncMonClient/bin/Debug/net48/CncMonClient.exe" "$@"
