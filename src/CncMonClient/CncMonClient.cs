@@ -161,7 +161,7 @@ namespace CncMonClient
             string avbsflag = "0";
             // The text ends up in a file name, so U+0001 characters are removed first. Other
             // characters that Windows rejects are not removed and make File.Create throw.
-            sText = sText.Replace(((Char)0x1).ToString(), "");
+            sText = sText.Replace("\u0001", "");
             try
             {
                 // The sequence number resets to 0 only when at least a minute has passed since the

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Flurl.Http;
 using VELRENIA;
-using Newtonsoft.Json;
 
 namespace CncMonClient
 {
@@ -289,26 +288,24 @@ namespace CncMonClient
 
         private async Task<API.SystemSettings> asyncDownloadSysSettings(string url)
         {
-            API.InstallationSetting Installation = new API.InstallationSetting(appSettings.Installation);
+            API.InstallationSetting installationSetting = new API.InstallationSetting(appSettings.Installation);
             try
             {
                 API.SystemSettings response = await url
-                    .PostJsonAsync(Installation)
+                    .PostJsonAsync(installationSetting)
                     .ReceiveJson<API.SystemSettings>();
 
                 return response;
             }
             catch (System.Exception)
             {
-                API.SystemSettings sys = new API.SystemSettings();
-                string json = JsonConvert.SerializeObject(sys);
                 return null;
             }
         }
 
         private bool ProcessGSTFile(string file)
         {
-            string dirs = System.IO.Path.GetDirectoryName(file);
+            string folder = System.IO.Path.GetDirectoryName(file);
             file = System.IO.Path.GetFileName(file);
             // Only the file name goes into the action. The directory is kept so the full path can
             // be rebuilt for the delete.
@@ -318,7 +315,6 @@ namespace CncMonClient
             tsk.Wait();
             if (tsk == null || tsk.Result == null)
             {
-                string json = JsonConvert.SerializeObject(action);
                 this.pbIcon.Image = Properties.Resources.cloud_cancel;
                 pbIcon.Refresh();
             }
@@ -332,7 +328,7 @@ namespace CncMonClient
                 {
                     // The file is removed only after the server accepts it. If the delete fails,
                     // the batch stops and the file is sent again on the next scan.
-                    System.IO.File.Delete(System.IO.Path.Combine(dirs, file));
+                    System.IO.File.Delete(System.IO.Path.Combine(folder, file));
                 }
                 catch (Exception)
                 {
@@ -353,7 +349,6 @@ namespace CncMonClient
                     .PostJsonAsync(action)
                     .ReceiveJson<API.Result>();
 
-                string json = JsonConvert.SerializeObject(action);
                 return result;
             }
             catch (System.Exception)

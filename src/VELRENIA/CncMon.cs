@@ -97,9 +97,9 @@ namespace VELRENIA
 
 			public MTVar() { }
 
-			public MTVar(string varible, string value)
+			public MTVar(string variable, string value)
 			{
-				Variable = varible;
+				Variable = variable;
 				Value = value;
 			}
 		}

@@ -165,7 +165,6 @@ namespace VELRENIA
         private void RestartBackgroundWorker(Item item)
         {
             AbortableBackgroundWorker bw = new AbortableBackgroundWorker();
-            bw.WorkerSupportsCancellation = true;
             bw.DoWork += new DoWorkEventHandler(bw_DoWork);
             bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bw_RunWorkerCompleted);
             bw.WorkerSupportsCancellation = true;
@@ -183,7 +182,7 @@ namespace VELRENIA
 
         private void bw_DoWork(object sender, DoWorkEventArgs e)
         {
-            ushort metalhandle;
+            ushort mFlibhndl;
             MTState state = new MTState();
             MTState last_saved_state = null;
             int WaitStartTicks = 0;
@@ -193,7 +192,7 @@ namespace VELRENIA
             // Connection timeout argument is 10 (seconds, per FOCAS). On failure the worker
             // returns at once with ConnectFailed set, so the completion handler schedules a retry
             // instead of a plain restart.
-            short ret = Focas1.cnc_allclibhndl3(item.Host, item.Port, 10, out metalhandle);
+            short ret = Focas1.cnc_allclibhndl3(item.Host, item.Port, 10, out mFlibhndl);
             ConsoleWriteLine(String.Format("Connection result: {0}", ret));
             if (ret == Focas1.EW_OK)
             {
@@ -206,13 +205,12 @@ namespace VELRENIA
                 ConsoleWriteLine("Connection failed!");
                 state.Availability = false;
                 item.ConnectFailed = true;
-                e.Result = item;
                 return;
             }
             try
             {
                 Focas1.ODBSYS sysinfo = new Focas1.ODBSYS();
-                ret = Focas1.cnc_sysinfo(metalhandle, sysinfo);
+                ret = Focas1.cnc_sysinfo(mFlibhndl, sysinfo);
                 if (ret == Focas1.EW_OK)
                 {
                     ConsoleWriteLine(String.Format("max axis: {0}", sysinfo.max_axis));
@@ -227,7 +225,7 @@ namespace VELRENIA
                 // ends it from outside; the handle is freed below in either case.
                 while (Running && !(sender as BackgroundWorker).CancellationPending)
                 {
-                    state = get_stat(metalhandle, item);
+                    state = get_stat(mFlibhndl, item);
                     // Polls about once per second; sleeping in 100 ms steps keeps the same total time
                     // as one 1000 ms sleep.
                     for (int i = 0; i < 10; i++)
@@ -292,7 +290,7 @@ namespace VELRENIA
             }
             finally
             {
-                Focas1.cnc_freelibhndl(metalhandle);
+                Focas1.cnc_freelibhndl(mFlibhndl);
             }
         }
 
@@ -310,11 +308,11 @@ namespace VELRENIA
                 {
                     HandelseEventArgs ev = new HandelseEventArgs(item.MachineNumber,
                         savedState.Availability,
-                        (savedState.ExecMode == "PROD"),
-                        (savedState.ExecMode == "ALRM"),
+                        (savedState.ExecMode == Modes.PROD),
+                        (savedState.ExecMode == Modes.ALRM),
                         ((oldState != null) && (savedState.Partcount > oldState.Partcount)),
-                        (savedState.ExecMode == "MANU"),
-                        (savedState.ExecMode == "WAIT"),
+                        (savedState.ExecMode == Modes.MANU),
+                        (savedState.ExecMode == Modes.WAIT),
                         false,     // PGMNOTEXEC status, does not exist on Focas
                         false,
                         (savedState.Program == null) ? oldState.Program : savedState.Program,
